@@ -19,6 +19,34 @@ namespace Simple
             return date.Month / 3 + (date.Month % 3 > 0 ? 1 : 0);
 		}
 		/// <summary>
+		/// 按日期比较（忽略时间）；在 Query&lt;T&gt; 的条件中生成按天比较的 SQL
+		/// </summary>
+		public static bool DayEqual(this DateTime date, DateTime day)
+		{
+			return date.Date == day.Date;
+		}
+
+		public static bool DayGreaterThan(this DateTime date, DateTime day)
+		{
+			return date.Date > day.Date;
+		}
+
+		public static bool DayGreaterThanOrEqual(this DateTime date, DateTime day)
+		{
+			return date.Date >= day.Date;
+		}
+
+		public static bool DayLessThan(this DateTime date, DateTime day)
+		{
+			return date.Date < day.Date;
+		}
+
+		public static bool DayLessThanOrEqual(this DateTime date, DateTime day)
+		{
+			return date.Date <= day.Date;
+		}
+
+		/// <summary>
 		/// 获取当前时间的星期
 		/// </summary>
 		public static string ToWeek(this System.DateTime date)

@@ -24,6 +24,13 @@ namespace Simple
             return list;
         }
         /// <summary>
+        /// !Contains; in a Query&lt;T&gt; lambda it becomes NOT IN.
+        /// </summary>
+        public static bool NotContains<T>(this List<T> list, T item)
+        {
+            return !list.Contains(item);
+        }
+        /// <summary>
         /// Lazy: nothing runs until the result is enumerated, and each enumeration starts with a
         /// fresh key set. The first item for each key is yielded and later items with an equal key
         /// are dropped.

@@ -168,7 +168,7 @@ namespace Simple.Data
                 case ProviderType.OracleClient:
                     return String.Format(" to_date('{0}','yyyy-mm-dd hh24:mi:ss')", datetime.ToString("yyyy-MM-dd HH:mm:ss"));
                 default:
-                    return datetime.ToString("'yyyy-MM-dd HH:mm:ss'");
+                    return "'" + datetime.ToString("yyyy-MM-dd HH:mm:ss") + "'";
             }
         }
         public String IsNull(String a, String defaultval)

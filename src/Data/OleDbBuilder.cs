@@ -16,7 +16,7 @@ namespace Simple.Data
             // Worked example for page 3 of size 10: the innermost query takes the first 30 rows,
             // the middle query keeps 10 of them under $_OrderBy, and the outer query restores
             // $OrderBy.
-            sqlPage = string.Format("SELECT * FROM (SELECT TOP {0} * FROM (SELECT TOP {1} $SELECT $OrderBy) as v $_OrderBy) as vv $OrderBy", pageSize, pageSize * pageIndex);
+            sqlPage = string.Format("SELECT * FROM (SELECT TOP {0} * FROM (SELECT TOP {1} $_SELECT $OrderBy) as v $_OrderBy) as vv $OrderBy", pageSize, pageSize * pageIndex);
             return this;
         }
 

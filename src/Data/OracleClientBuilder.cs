@@ -112,15 +112,15 @@ WHERE RN > {0}", (pageIndex - 1) * pageSize ,pageSize * pageIndex + 1);
                     case "DayEqual":
                         // Both sides are passed through to_date with a day-only format, so the
                         // comparison is by whole days.
-                        return string.Format("to_date({0},'yyyy-mm-dd')=to_date({1},'yyyy-mm-dd') ", property, dateValue);
+                        return string.Format("to_date({0},'yyyy-mm-dd')=to_date('{1}','yyyy-mm-dd') ", property, dateValue);
                     case "DayGreaterThan":
-                        return string.Format("to_date({0},'yyyy-mm-dd')>to_date({1},'yyyy-mm-dd') ", property, dateValue);
+                        return string.Format("to_date({0},'yyyy-mm-dd')>to_date('{1}','yyyy-mm-dd') ", property, dateValue);
                     case "DayGreaterThanOrEqual":
-                        return string.Format("to_date({0},'yyyy-mm-dd')>=to_date({1},'yyyy-mm-dd') ", property, dateValue);
+                        return string.Format("to_date({0},'yyyy-mm-dd')>=to_date('{1}','yyyy-mm-dd') ", property, dateValue);
                     case "DayLessThan":
-                        return string.Format("to_date({0},'yyyy-mm-dd')<to_date({1},'yyyy-mm-dd') ", property, dateValue);
+                        return string.Format("to_date({0},'yyyy-mm-dd')<to_date('{1}','yyyy-mm-dd') ", property, dateValue);
                     case "DayLessThanOrEqual":
-                        return string.Format("to_date({0},'yyyy-mm-dd')<=to_date({1},'yyyy-mm-dd') ", property, dateValue);
+                        return string.Format("to_date({0},'yyyy-mm-dd')<=to_date('{1}','yyyy-mm-dd') ", property, dateValue);
                 }
                 return string.Empty;
             }

@@ -140,9 +140,7 @@ namespace Simple.Data
         {
             this.SqlBuilder.Type = SqlType.Insert;
             SqlBuilder = SqlBuilder.BuildInsert(col, prefix);
-            // Success is judged only by ExecuteScalar returning a non-null value.
-            Object result = this.ExecuteScalar();
-            return (result != null);
+            return (ExecuteNonQuery() > 0);
         }
 
         /// <summary>
@@ -342,7 +340,7 @@ namespace Simple.Data
         /// <returns></returns>
         public Query<T> Avg<K>(Expression<Func<T, K>> field)
         {
-            SqlBuilder = SqlBuilder.Sum<K>(field);
+            SqlBuilder = SqlBuilder.Avg<K>(field);
             return this;
         }
 

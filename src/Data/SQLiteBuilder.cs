@@ -31,6 +31,15 @@ namespace Simple.Data
             return this;
         }
 
+        public override IBuilder<T> Random()
+        {
+            if (string.IsNullOrEmpty(sqlOrderBy))
+                sqlOrderBy = "ORDER BY RANDOM()";
+            else
+                sqlOrderBy += ", RANDOM()";
+            return this;
+        }
+
         public new string SQL
         {
             get
@@ -41,8 +50,10 @@ namespace Simple.Data
                 {
                     case SqlType.Select:
                         // Only SELECT is rendered here so that the LIMIT can go at the end; every
-                        // other type uses the base SQL.
-                        return string.Format("SELECT {0} FROM [{1}]{2} {3} {4}", sqlField, TableMetadata.Name, sqlWhere,sqlOrderBy, sqlTop);
+                        // other type uses the base SQL. The trailing comma of an aggregate list is
+                        // trimmed as the base does.
+                        sqlField = sqlField.Trim(',');
+                        return string.Format("SELECT {0}{1} FROM [{2}]{3} {4} {5} {6}", sqlDistinct, sqlField, TableMetadata.Name, sqlWhere, sqlGroupBy, sqlOrderBy, sqlTop);
                     default:
                         return base.SQL;
                 }

@@ -40,7 +40,7 @@ namespace Simple.Data
         {
             // Nested TOP paging for servers without ROW_NUMBER: for page 3 of size 10 the inner
             // query takes 30 rows, then 10 of those, then reorders them.
-            sqlPage = string.Format("SELECT * FROM (SELECT TOP {0} * FROM (SELECT TOP {1} $SELECT $OrderBy) as v $_OrderBy) as vv $OrderBy", pageSize, pageSize * pageIndex);
+            sqlPage = string.Format("SELECT * FROM (SELECT TOP {0} * FROM (SELECT TOP {1} $_SELECT $OrderBy) as v $_OrderBy) as vv $OrderBy", pageSize, pageSize * pageIndex);
             return this;
         }
 
