@@ -121,7 +121,10 @@ namespace Simple.Generic
             // The node must already be in a ring, because its Previous and Next are dereferenced.
             node.Previous.Next = node.Next;
             node.Next.Previous = node.Previous;
+            if (node == First) First = node.Next;
+            if (node == Last) Last = node.Previous;
             Count -= 1;    //删除链表节点个数
+            if (Count == 0) Clear();
         }
 
         /// <summary>
