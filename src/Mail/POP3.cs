@@ -303,7 +303,8 @@ namespace Simple.Mail {
 			if (this.State != ConnectState.TRANSACTION)
 				return "ConnectionState not equals TRANSACTION";
 			this.SendCommand("LIST " + n);
-			return this.RecvMultiResponse();
+			// LIST with a message number answers with one line, not a dot-terminated list.
+			return this.RecvSingleResponse();
 		}
 
 		/// <summary>

@@ -144,7 +144,7 @@ namespace Simple.Mail
             if (ShowLog != null) ShowLog(this, new MailEventArgs(string.Empty, logText));
             // An empty command is logged but never written, and counts as success.
             if (string.IsNullOrEmpty(cmd)) return true;
-            var data = Encoding.Default.GetBytes(cmd);
+            var data = Encoding.Default.GetBytes(System.Text.RegularExpressions.Regex.Replace(cmd, "(?<!\r)\n", "\r\n"));
             try
             {
                 stream.Write(data, 0, data.Length);

@@ -63,7 +63,7 @@ namespace Simple.Tests
             Assert.Null(SFile.GetExtName("application/x-unknown"));
         }
 
-        private static int FreePort()
+        internal static int FreePort()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();

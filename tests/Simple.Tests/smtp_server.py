@@ -1,0 +1,50 @@
+# Test launcher: an aiosmtpd SMTP server on 127.0.0.1 with AUTH LOGIN for one user, delivering
+# into a Maildir. Usage: smtp_server.py PORT MAILDIR USER PASSWORD. Prints "ready", then serves
+# until its standard input closes.
+import os
+import pwd
+import sys
+
+from aiosmtpd.controller import Controller
+from aiosmtpd.handlers import Mailbox
+from aiosmtpd.smtp import SMTP, AuthResult
+
+port, maildir, user, password = int(sys.argv[1]), sys.argv[2], sys.argv[3], sys.argv[4]
+
+if os.getuid() == 0:
+    nobody = pwd.getpwnam("nobody")
+    os.setgid(nobody.pw_gid)
+    os.setuid(nobody.pw_uid)
+
+
+class OnePieceSMTP(SMTP):
+    """Writes a multi-line reply in one piece, as Postfix and Exim do."""
+
+    held = None
+
+    async def push(self, status):
+        if isinstance(status, str) and status.startswith("250-"):
+            self.held = (self.held or []) + [status]
+            return
+        if self.held:
+            status = "\r\n".join(self.held + [status])
+            self.held = None
+        await super().push(status)
+
+
+class OnePieceController(Controller):
+    def factory(self):
+        return OnePieceSMTP(self.handler, **self.SMTP_kwargs)
+
+
+def authenticate(server, session, envelope, mechanism, auth_data):
+    ok = auth_data.login.decode() == user and auth_data.password.decode() == password
+    return AuthResult(success=ok, handled=False)
+
+
+controller = OnePieceController(Mailbox(maildir), hostname="127.0.0.1", port=port,
+                                authenticator=authenticate, auth_require_tls=False)
+controller.start()
+print("ready", flush=True)
+sys.stdin.read()
+controller.stop()
