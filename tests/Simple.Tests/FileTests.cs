@@ -4,7 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
-using System.Threading.Tasks;
+using System.Threading;
 using Xunit;
 using SFile = Simple.File;
 
@@ -81,7 +81,7 @@ namespace Simple.Tests
             {
                 http.Prefixes.Add("http://127.0.0.1:" + port + "/");
                 http.Start();
-                var serving = Task.Run(() =>
+                var serving = new Thread(() =>
                 {
                     for (int n = 0; n < 2; n++)
                     {
@@ -92,6 +92,7 @@ namespace Simple.Tests
                         ctx.Response.Close();
                     }
                 });
+                serving.Start();
                 string url = "http://127.0.0.1:" + port + "/pic";
 
                 Assert.Equal("logo.png", SFile.Download(url, root + Path.DirectorySeparatorChar, "logo"));
@@ -100,7 +101,7 @@ namespace Simple.Tests
                 string dated = SFile.Download(url, root);
                 Assert.Matches(@"^\d{6}/\d{2}/\d{6}\.png$", dated);
                 Assert.Equal(body, System.IO.File.ReadAllBytes(P(dated.Split('/'))));
-                Assert.True(serving.Wait(5000));
+                Assert.True(serving.Join(5000));
             }
             Assert.Null(SFile.Download("http://127.0.0.1:" + FreePort() + "/none", root));
         }
