@@ -243,10 +243,10 @@ service pop3-login {{
                 Assert.StartsWith("+OK 2 ", pop3.GetList(2));
                 Assert.NotEmpty(pop3.GetUniqueId(1));
                 Assert.NotEqual(pop3.GetUniqueId(1), pop3.GetUniqueId(2));
-                string header = pop3.GetHeader(1);
+                string header = pop3.GetHeader(1), body = ExString.ToBase64("正文 body", "utf-8");
                 Assert.Contains("Subject:", header);
-                Assert.DoesNotContain("base64\n\n", header);
-                Assert.Contains("Content-Transfer-Encoding: base64", pop3.Retr(1));
+                Assert.DoesNotContain(body, header);
+                Assert.Contains(body, pop3.Retr(1));
                 Assert.Equal("second", pop3.GetMail(2).Subject);
                 Assert.True(pop3.Delete(1));
                 Assert.Equal(1, pop3.GetStatistics());
