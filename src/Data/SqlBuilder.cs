@@ -330,7 +330,7 @@ namespace Simple.Data
         {
             var sb = new StringBuilder();
             foreach (var item in fields)
-                sb.AppendFormat("{0}{1}", item, item.Equals(fields.Last()) ? "" : ",");
+                sb.AppendFormat("{0},", item);
             sqlField = sb.ToString();
             return (IBuilder<T>)this;
         }
@@ -340,7 +340,7 @@ namespace Simple.Data
             var list = exp.Members;
             var sb = new StringBuilder();
             foreach (var item in list)
-                sb.AppendFormat("{0}{1}", string.Format(provider.FieldFormat, item.Name.Replace("get_","")), item.Equals(list.Last()) ? "" : ",");
+                sb.AppendFormat("{0},", string.Format(provider.FieldFormat, item.Name.Replace("get_","")));
             sqlField = sb.ToString();
             return (IBuilder<T>)this;
         }

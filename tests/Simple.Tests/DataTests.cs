@@ -18,6 +18,7 @@ namespace Simple.Tests
         public int ID { get; set; }
         public string Name { get; set; }
         public int Age { get; set; }
+        public string City { get; set; }
         [ExtentionProperty]
         public string Note { get; set; }
     }
@@ -49,7 +50,7 @@ namespace Simple.Tests
         {
             Directory.CreateDirectory(folder);
             db = new Db("System.Data.SQLite", Path.Combine(folder, "test.db"));
-            db.ExecuteNonQuery("CREATE TABLE [people] ([ID] INTEGER PRIMARY KEY AUTOINCREMENT, [Name] TEXT, [Age] INTEGER)");
+            db.ExecuteNonQuery("CREATE TABLE [people] ([ID] INTEGER PRIMARY KEY AUTOINCREMENT, [Name] TEXT, [Age] INTEGER, [City] TEXT)");
         }
 
         public void Dispose()
@@ -246,7 +247,9 @@ namespace Simple.Tests
         public void AggregatesGroupingAndDistinct()
         {
             Seed();
-            db.Query<Person>().Insert(new Person { Name = "Dee", Age = 30 });
+            db.Query<Person>().Insert(new Person { Name = "Dee", Age = 30, City = "Oslo" });
+            db.Query<Person>().Update(x => x.Age > 30, x => new Person { City = "Rome" });
+            db.Query<Person>().Update(x => x.Name == "Ann", x => new Person { City = "Oslo" });
             Assert.Equal(50L, db.Query<Person>().Max(x => x.Age).ExecuteScalar());
             Assert.Equal(30L, db.Query<Person>().Min(x => x.Age).ExecuteScalar());
             Assert.Equal(150L, db.Query<Person>().Sum(x => x.Age).ExecuteScalar());
@@ -254,6 +257,10 @@ namespace Simple.Tests
             Assert.Equal(new[] { 40, 50, 60 }, db.Query<Person>().GroupBy(x => x.Age).Sum(x => x.Age).OrderBy("Age").ToIntList());
             Assert.Equal(new[] { 2, 1, 1 }, db.Query<Person>().Select("COUNT(1)").GroupBy("Age").OrderBy("Age").ToIntList());
             Assert.Equal(new[] { 30, 40, 50 }, db.Query<Person>().Select("Age").Distinct().OrderBy("Age").ToIntList());
+            var oldest = db.Query<Person>().Select("City").Max(x => x.Age).GroupBy(x => x.City).ToDataSet().Tables[0].Rows;
+            Assert.Equal(new[] { "Oslo:30", "Rome:50" }, oldest.Cast<DataRow>().Select(r => r["City"] + ":" + r["Age"]).OrderBy(c => c));
+            var youngest = db.Query<Person>().Select(x => new { x.City }).Min(x => x.Age).GroupBy(x => x.City).ToDataSet().Tables[0].Rows;
+            Assert.Equal(new[] { "Oslo:30", "Rome:40" }, youngest.Cast<DataRow>().Select(r => r["City"] + ":" + r["Age"]).OrderBy(c => c));
         }
 
         [Fact]
