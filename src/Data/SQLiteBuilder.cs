@@ -50,8 +50,8 @@ namespace Simple.Data
                 {
                     case SqlType.Select:
                         // Only SELECT is rendered here so that the LIMIT can go at the end; every
-                        // other type uses the base SQL. The trailing comma of an aggregate list is
-                        // trimmed as the base does.
+                        // other type uses the base SQL. The trailing comma that Select and the
+                        // aggregates leave on the field list is trimmed as the base does.
                         sqlField = sqlField.Trim(',');
                         return string.Format("SELECT {0}{1} FROM [{2}]{3} {4} {5} {6}", sqlDistinct, sqlField, TableMetadata.Name, sqlWhere, sqlGroupBy, sqlOrderBy, sqlTop);
                     default:
