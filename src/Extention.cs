@@ -238,7 +238,7 @@ namespace Simple
                     return Expression.Lambda<Func<DateTime>>(exp).Compile().Invoke();
                 case "Nullable`1":
                     if (exp.Type.FullName.Contains("DateTime")) return Expression.Lambda<Func<DateTime?>>(exp).Compile().Invoke();
-                    return null;
+                    return Expression.Lambda(exp).Compile().DynamicInvoke();
                 case "List`1":
                     if (exp.Type.FullName.Contains("System.Int32")) return Expression.Lambda<Func<List<int>>>(exp).Compile().Invoke();
                     if (exp.Type.FullName.Contains("System.Int64")) return Expression.Lambda<Func<List<long>>>(exp).Compile().Invoke();
@@ -248,7 +248,7 @@ namespace Simple
                     if (exp.Type.FullName.Contains("System.Single")) return Expression.Lambda<Func<List<float>>>(exp).Compile().Invoke();
                     if (exp.Type.FullName.Contains("System.Decimal")) return Expression.Lambda<Func<List<decimal>>>(exp).Compile().Invoke();
                     if (exp.Type.FullName.Contains("System.Guid")) return Expression.Lambda<Func<List<Guid>>>(exp).Compile().Invoke();
-                    return Expression.Lambda<Func<List<string>>>(exp).Compile().Invoke();
+                    return Expression.Lambda(exp).Compile().DynamicInvoke();
             }
             // Types not listed above reach this line. Building Func<string> succeeds only when the
             // expression's type is string.

@@ -72,9 +72,10 @@ namespace Simple.Data
             {
                 conn.Open();
             }
-            catch
+            catch (Exception exception)
             {
-                throw new Exception("数据库登录失败" + ProviderName);
+                conn.Dispose();
+                throw new Exception("数据库登录失败" + ProviderName, exception);
             }
             return conn;
         }
@@ -238,7 +239,7 @@ namespace Simple.Data
             switch (Type)
             {
                 case ProviderType.OracleClient:
-                    return String.Format("SUBSTR({0},{1},{2})", field, index - 1, len);
+                    return String.Format("SUBSTR({0},{1},{2})", field, index, len);
                 default:
                     return String.Format("SUBSTRING({0},{1},{2})", field, index, len);
             }
@@ -277,7 +278,7 @@ SELECT A.*, ROWNUM RN
 FROM (SELECT {2} FROM {3} {4} ORDER BY {5}) A 
 WHERE ROWNUM < {1}
 )
-WHERE RN > {0}", (pageIndex - 1) * pageSize, pageSize * pageIndex + 1, field, table, where, order);
+WHERE RN > {0}", (pageIndex - 1) * pageSize, pageSize == 0 ? Int32.MaxValue : pageSize * pageIndex + 1, field, table, where, order);
             return ExecuteDataSet(sql);
         }
         DataSet ExecuteSQLClientDataSet(String field, String table, String where, String order, Int32 pageIndex, Int32 pageSize, out Int32 count)
@@ -317,7 +318,7 @@ WHERE RN > {0}", (pageIndex - 1) * pageSize, pageSize * pageIndex + 1, field, ta
                 }
                 catch (DbException exception)
                 {
-                    cmd.Connection.Close();
+                    if (tran == null) cmd.Connection.Close();
                     throw exception;
                 }
             }
@@ -351,7 +352,7 @@ WHERE RN > {0}", (pageIndex - 1) * pageSize, pageSize * pageIndex + 1, field, ta
                 }
                 catch (DbException exception)
                 {
-                    cmd.Connection.Close();
+                    if (tran == null) cmd.Connection.Close();
                     throw exception;
                 }
             }
@@ -393,7 +394,7 @@ WHERE RN > {0}", (pageIndex - 1) * pageSize, pageSize * pageIndex + 1, field, ta
                 }
                 catch (DbException exception)
                 {
-                    cmd.Connection.Close();
+                    if (tran == null) cmd.Connection.Close();
                     throw exception;
                 }
             }
@@ -419,13 +420,13 @@ WHERE RN > {0}", (pageIndex - 1) * pageSize, pageSize * pageIndex + 1, field, ta
                 try
                 {
                     PrepareCommand(cmd, tran, cmdType, cmdText, cmdParameters);
-                    var rdr = cmd.ExecuteReader(CommandBehavior.CloseConnection);
+                    var rdr = cmd.ExecuteReader(tran == null ? CommandBehavior.CloseConnection : CommandBehavior.Default);
                     cmd.Parameters.Clear();
                     return rdr;
                 }
                 catch (DbException exception)
                 {
-                    cmd.Connection.Close();
+                    if (tran == null) cmd.Connection.Close();
                     throw exception;
                 }
             }

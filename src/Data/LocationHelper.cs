@@ -50,8 +50,8 @@ namespace Simple.Data
             int offsetX = 0, offsetY = 0;
             int result = GetIndex(latitude, longitude, out offsetX, out offsetY);
 
-            // A zero index is treated as no match, and the input position is returned unchanged.
-            if (result == 0)
+            // -1 means no match, and the input position is returned unchanged.
+            if (result == -1)
                 return new Location(latitude, longitude);
 
             else
@@ -181,7 +181,7 @@ namespace Simple.Data
                     }
                 }
             }
-            return 0;
+            return -1;
         }
 
         private static double Clip(double n, double minValue, double maxValue)

@@ -8,6 +8,7 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace Simple.Data
 {
@@ -78,7 +79,11 @@ namespace Simple.Data
                         {
                             string newSql = sqlPage.Replace("$_SELECT", sql.Substring(6));
                             newSql = newSql.Replace("$SELECT", sql);
-                            sql = newSql.Replace("$_OrderBy", sqlOrderBy.Contains("ASC") ? sqlOrderBy.Replace("ASC", "DESC") : sqlOrderBy.Replace("DESC", "ASC"));
+                            // Each ordering term is reversed on its own; a term with no direction is ascending.
+                            string reversed = string.Join(", ", Regex.Split(sqlOrderBy.Substring(9), @",(?![^(]*\))").Select(f => f.Trim()).Select(f =>
+                                f.EndsWith(" DESC", StringComparison.OrdinalIgnoreCase) ? f.Substring(0, f.Length - 5) + " ASC" :
+                                f.EndsWith(" ASC", StringComparison.OrdinalIgnoreCase) ? f.Substring(0, f.Length - 4) + " DESC" : f + " DESC"));
+                            sql = newSql.Replace("$_OrderBy", "ORDER BY " + reversed);
                             sql = sql.Replace("$OrderBy", sqlOrderBy);
                         }
                         else
@@ -184,7 +189,9 @@ namespace Simple.Data
                 if (primaryKey.Length > 0 || extention.Length > 0)
                     continue;
                 sqlUpdate += string.Format("{0}={1}{2},", string.Format(provider.FieldFormat, pi.Name), provider.ParameterFormat, pi.Name);
-                object val = Convert.ChangeType(pi.GetValue(item, null), pi.PropertyType);
+                object val = pi.GetValue(item, null);
+                if (val != null)
+                    val = Convert.ChangeType(val, Nullable.GetUnderlyingType(pi.PropertyType) ?? pi.PropertyType);
                 if (pi.PropertyType == typeof(DateTime) && (DateTime)val==DateTime.MinValue)
                     val = null;
                 DbParameters.Add(provider.NewParameter(pi.Name, val));
@@ -255,7 +262,7 @@ namespace Simple.Data
                 object val = null;
                 var obj =pi.GetValue(item, null);
                 if (obj != null)
-                     val = Convert.ChangeType(obj, pi.PropertyType);
+                     val = Convert.ChangeType(obj, Nullable.GetUnderlyingType(pi.PropertyType) ?? pi.PropertyType);
                 if (pi.PropertyType == typeof(DateTime) && (DateTime)val == DateTime.MinValue)
                     val = null;
 
@@ -472,8 +479,8 @@ namespace Simple.Data
                     }
                     else
                     {
-                        var list = (List<string>)Extention.Compile(obj);
-                        sql = BuildIn<string>(list, memberName);
+                        var list = ((System.Collections.IEnumerable)Extention.Compile(obj)).Cast<object>().ToList();
+                        sql = BuildIn<object>(list, memberName);
                     }
                 }
                 else if (name == "NotContains")
@@ -516,8 +523,8 @@ namespace Simple.Data
                     }
                     else
                     {
-                        var list = (List<string>)Extention.Compile(obj);
-                        sql = BuildNotIn<string>(list, memberName);
+                        var list = ((System.Collections.IEnumerable)Extention.Compile(obj)).Cast<object>().ToList();
+                        sql = BuildNotIn<object>(list, memberName);
                     }
                 }
             }
@@ -583,6 +590,9 @@ namespace Simple.Data
                 else
                     fieldName = ((MemberExpression)be.Left).Member.Name;
                 var val = Extention.Compile(be.Right);
+                // A comparison with NULL never matches, so equality with null becomes IS (NOT) NULL.
+                if (val == null && (symbol == "=" || symbol == "<>"))
+                    return string.Format("{0} IS {1}NULL", string.Format(provider.FieldFormat, fieldName), symbol == "=" ? "" : "NOT ");
                 DbParameters.Add(provider.NewParameter(fieldName + i, val));
                 sql = string.Format("{0} {1} {2}{3}", string.Format(provider.FieldFormat, fieldName), symbol, provider.ParameterFormat, fieldName + i);
                 i++;

@@ -54,7 +54,7 @@ namespace Simple.Data
             IBuilder<T> bd = base.BuildInsert(item);
             // Appending the identity select makes the INSERT batch return the new key, which
             // Query.Insert reads through ExecuteScalar.
-            sqlResult += " select @@identity";
+            sqlResult += " select SCOPE_IDENTITY()";
             return bd;
         }
 

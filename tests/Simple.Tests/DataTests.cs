@@ -19,6 +19,7 @@ namespace Simple.Tests
         public string Name { get; set; }
         public int Age { get; set; }
         public string City { get; set; }
+        public int? Score { get; set; }
         [ExtentionProperty]
         public string Note { get; set; }
     }
@@ -50,7 +51,7 @@ namespace Simple.Tests
         {
             Directory.CreateDirectory(folder);
             db = new Db("System.Data.SQLite", Path.Combine(folder, "test.db"));
-            db.ExecuteNonQuery("CREATE TABLE [people] ([ID] INTEGER PRIMARY KEY AUTOINCREMENT, [Name] TEXT, [Age] INTEGER, [City] TEXT)");
+            db.ExecuteNonQuery("CREATE TABLE [people] ([ID] INTEGER PRIMARY KEY AUTOINCREMENT, [Name] TEXT, [Age] INTEGER, [City] TEXT, [Score] INTEGER)");
         }
 
         public void Dispose()
@@ -113,6 +114,8 @@ namespace Simple.Tests
                 {
                     Assert.True(db.Query<Person>().AttachDbTrans(tran).Insert(new Person { Name = "T", Age = 1 }));
                     Assert.Single(db.Query<Person>().AttachDbTrans(tran).ToList());
+                    Assert.ThrowsAny<Exception>(() => db.ExecuteNonQuery(tran, CommandType.Text, "SELECT * FROM nothing_here"));
+                    db.Query<Person>().AttachDbTrans(tran).ToDataReader().Close();
                     if (commit) tran.Commit(); else tran.Rollback();
                 }
                 Assert.Equal(commit ? 1 : 0, db.Query<Person>().Count());
@@ -156,7 +159,7 @@ namespace Simple.Tests
             Assert.Equal("DateName(year,d) + '-0' + DateName(quarter,d)", sql.GetQuarter("d"));
             Assert.Equal("to_char(d,'yyyy')", oracle.GetYear("d"));
             Assert.Equal("DateName(year,d)", sql.GetYear("d"));
-            Assert.Equal("SUBSTR(s,1,3)", oracle.SubString("s", 2, 3));
+            Assert.Equal("SUBSTR(s,2,3)", oracle.SubString("s", 2, 3));
             Assert.Equal("SUBSTRING(s,2,3)", sql.SubString("s", 2, 3));
             Assert.Equal(" || ", oracle.Plus());
             Assert.Equal(" + ", sql.Plus());
@@ -167,9 +170,10 @@ namespace Simple.Tests
         [Fact]
         public void InsertInItsThreeForms()
         {
-            var ann = new Person { Name = "Ann", Age = 30, Note = "not a column" };
+            var ann = new Person { Name = "Ann", Age = 30, Score = 7, Note = "not a column" };
             Assert.True(db.Query<Person>().Insert(ann));
             Assert.Equal(1, ann.ID);
+            Assert.Equal(7, db.Query<Person>().Find(x => x.ID == 1).ToEntity().Score);
 
             var form = new NameValueCollection { { "p_Name", "Bob" }, { "p_Age", "40" }, { "p_Note", "x" } };
             Assert.True(db.Query<Person>().Insert(form, "p_"));
@@ -186,9 +190,9 @@ namespace Simple.Tests
             Seed();
             Assert.Equal(1, db.Query<Person>().Update(x => x.Name == "Ann", x => new Person { Age = x.Age + 1 }));
             Assert.Equal(1, db.Query<Person>().Update(x => x.Name == "Bob", new NameValueCollection { { "f.Age", "41" } }, "f."));
-            Assert.Equal(1, db.Query<Person>().Update(x => x.ID == 3, new Person { Name = "Cy", Age = 51 }));
-            Assert.Equal(new[] { "Ann:31", "Bob:41", "Cy:51" },
-                db.Query<Person>().OrderBy(x => x.ID).ToList().Select(x => x.Name + ":" + x.Age).ToArray());
+            Assert.Equal(1, db.Query<Person>().Update(x => x.ID == 3, new Person { Name = "Cy", Age = 51, Score = 9 }));
+            Assert.Equal(new[] { "Ann:31:", "Bob:41:", "Cy:51:9" },
+                db.Query<Person>().OrderBy(x => x.ID).ToList().Select(x => x.Name + ":" + x.Age + ":" + x.Score).ToArray());
 
             Assert.Equal(1, db.Query<Person>().Delete(x => x.Age > 50));
             Assert.Equal(1, db.Query<Person>().Delete("Name = 'Ann'"));
@@ -215,6 +219,11 @@ namespace Simple.Tests
             Assert.Equal(new[] { "Ann", "Bob" }, Names(x => x.Name.NotEndsWith("d")));
             var none = new List<int>();
             Assert.Empty(Names(x => none.Contains(x.ID)));
+            int? limit = 35;
+            Assert.Equal(new[] { "Bob", "Cyd" }, Names(x => x.Age > limit));
+            db.Query<Person>().Update(x => x.Name == "Bob", x => new Person { Score = 5 });
+            Assert.Equal(new[] { "Ann", "Cyd" }, Names(x => x.Score == null));
+            Assert.Equal(new[] { "Bob" }, Names(x => x.Score != null));
         }
 
         [Fact]
@@ -326,7 +335,7 @@ namespace Simple.Tests
             var insert = sqlDb.Query<Article>().SqlBuilder;
             insert.Type = SqlType.Insert;
             insert.BuildInsert(new Article { Title = "t" });
-            Assert.Equal("INSERT INTO [Article] ([Title],[Created]) VALUES (@Title,@Created) select @@identity", Flat(insert.SQL));
+            Assert.Equal("INSERT INTO [Article] ([Title],[Created]) VALUES (@Title,@Created) select SCOPE_IDENTITY()", Flat(insert.SQL));
             Assert.Equal(new[] { "@Title", "@Created" }, insert.DbParameters.Select(p => p.ParameterName));
 
             var day = new DateTime(2024, 1, 2, 13, 0, 0);
@@ -334,6 +343,11 @@ namespace Simple.Tests
                 && x.Created.DayLessThan(day) && x.Created.DayLessThanOrEqual(day));
             Assert.Equal("SELECT * FROM [Article] WHERE DATEDIFF(d,'2024-01-02',Created)=0 AND DATEDIFF(d,'2024-01-02',Created)>0 AND DATEDIFF(d,'2024-01-02',Created)>=0 AND DATEDIFF(d,'2024-01-02',Created)<0 AND DATEDIFF(d,'2024-01-02',Created)<=0",
                 Flat(days.SqlBuilder.SQL));
+
+            var dates = new List<DateTime> { day };
+            var inDates = sqlDb.Query<Article>().Where(x => dates.Contains(x.Created)).SqlBuilder;
+            Assert.Equal("SELECT * FROM [Article] WHERE [Created] IN (@Created0)", Flat(inDates.SQL));
+            Assert.Equal(day, inDates.DbParameters.Single().Value);
         }
 
         [Fact]
@@ -365,6 +379,9 @@ namespace Simple.Tests
             var page = access.Query<Article>().OrderBy(x => x.ID).GetRange(3, 10);
             Assert.Equal("SELECT * FROM (SELECT TOP 10 * FROM (SELECT TOP 30 * FROM [Article] ORDER BY [ID] ASC) as v ORDER BY [ID] DESC) as vv ORDER BY [ID] ASC",
                 Flat(page.SqlBuilder.SQL));
+            var mixed = access.Query<Article>().OrderBy(x => x.Title).OrderByDescending(x => x.ID).GetRange(3, 10);
+            Assert.Contains("as v ORDER BY [Title] DESC, [ID] ASC) as vv", Flat(mixed.SqlBuilder.SQL));
+            Assert.Contains("as v ORDER BY Title DESC) as vv", Flat(access.Query<Article>().OrderBy("Title").GetRange(3, 10).SqlBuilder.SQL));
             Assert.Equal("SELECT TOP 2 [Title] FROM [Article] WHERE Title <> ''", Flat(access.Query<Article>().Select("[Title]").Top(2).Where("Title <> ''").SqlBuilder.SQL));
         }
     }
