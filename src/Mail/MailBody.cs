@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 namespace Simple.Mail
 {
 	/// <summary>
@@ -72,15 +73,15 @@ namespace Simple.Mail
                     val = line.Split(':')[1].Trim();
                 if (line.ToLower().StartsWith("content-type"))
                     ContentType = val.Split(';')[0].Trim();
-                // Contains also matches "filename=" in Content-Disposition, so the last matching
-                // line sets Attachment. Parameter checks use Contains so they also catch folded
-                // lines such as "\tcharset=...".
-                if (line.ToLower().ToLower().Contains("name="))
-                    Attachment = MailMessage.Decode(line.Split(new string[] { "name=" }, StringSplitOptions.None)[1].Trim('"'));
-                if (line.ToLower().ToLower().Contains("charset="))
-                    Charset = line.Split(new string[] { "charset=" }, StringSplitOptions.None)[1].Split(';')[0].Trim('"');
-                if (line.ToLower().Contains("boundary="))
-                    Boundary = line.Split(new string[] { "boundary=" }, StringSplitOptions.None)[1].Split(';')[0].Trim('"');
+                // A match anywhere in the line also finds "filename=" in Content-Disposition, so the
+                // last matching line sets Attachment, and catches folded lines such as
+                // "\tcharset=...". Parameter names match in any case, with spaces allowed around '='.
+                if (Regex.IsMatch(line, @"name\s*=", RegexOptions.IgnoreCase))
+                    Attachment = MailMessage.Decode(Regex.Split(line, @"name\s*=\s*", RegexOptions.IgnoreCase)[1].Trim('"'));
+                if (Regex.IsMatch(line, @"charset\s*=", RegexOptions.IgnoreCase))
+                    Charset = Regex.Split(line, @"charset\s*=\s*", RegexOptions.IgnoreCase)[1].Split(';')[0].Trim('"');
+                if (Regex.IsMatch(line, @"boundary\s*=", RegexOptions.IgnoreCase))
+                    Boundary = Regex.Split(line, @"boundary\s*=\s*", RegexOptions.IgnoreCase)[1].Split(';')[0].Trim('"');
                 if (line.ToLower().StartsWith("content-transfer-encoding"))
                     Encoding = line.Split(':')[1].Trim();
                 // The first blank line ends the headers. ReadToEnd takes the rest as the body, so

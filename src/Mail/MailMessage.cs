@@ -75,15 +75,16 @@ namespace Simple.Mail
                 if (line.ToLower().StartsWith("cc") && CC.Count == 0) CC = ParseReceiverList(val);
                 if (line.ToLower().StartsWith("message-id")) MessageId = val;
                 if (line.ToLower().StartsWith("subject")) Subject = Decode(val);
-                // Contains is used instead of StartsWith so that charset, name and boundary are
-                // also found on folded continuation lines, which Trim has already unindented.
-                if (line.ToLower().Contains("charset")) str = line.Split(new string[] { "charset=" }, StringSplitOptions.None)[1].Split(';')[0].Trim('"');
+                // A match anywhere in the line is used instead of StartsWith so that charset, name
+                // and boundary are also found on folded continuation lines, which Trim has already
+                // unindented. Parameter names match in any case, with spaces allowed around '='.
+                if (Regex.IsMatch(line, @"charset\s*=", RegexOptions.IgnoreCase)) str = Regex.Split(line, @"charset\s*=\s*", RegexOptions.IgnoreCase)[1].Split(';')[0].Trim('"');
                 if (line.ToLower().StartsWith("content-transfer-encoding")) encod = val;
                 // The last name= seen wins. A single-part body is then stored as an attachment
                 // with that name.
-                if (line.ToLower().ToLower().Contains("name=")) fileName = Decode(line.Split(new string[] { "name=" }, StringSplitOptions.None)[1].Trim('"'));
-                if (line.ToLower().Contains("boundary="))
-                    boundary = line.Split(new string[] { "boundary=" }, StringSplitOptions.None)[1].Split(';')[0].Trim('"');
+                if (Regex.IsMatch(line, @"name\s*=", RegexOptions.IgnoreCase)) fileName = Decode(Regex.Split(line, @"name\s*=\s*", RegexOptions.IgnoreCase)[1].Trim('"'));
+                if (Regex.IsMatch(line, @"boundary\s*=", RegexOptions.IgnoreCase))
+                    boundary = Regex.Split(line, @"boundary\s*=\s*", RegexOptions.IgnoreCase)[1].Split(';')[0].Trim('"');
 
                 if (line == string.Empty)
                 {
@@ -108,8 +109,8 @@ namespace Simple.Mail
                 {
                     AttachBody(mb.Children);
                     // When there are several text parts, the last one found depth-first becomes
-                    // Body. All of them remain in Bodys.
-                    Body = Bodys.Last();
+                    // Body. All of them remain in Bodys. With no text part Body stays null.
+                    Body = Bodys.LastOrDefault();
                 }
             }
         }

@@ -204,7 +204,10 @@ namespace Simple.Mail {
 				this.show(this, new MailEventArgs(null, command.StartsWith("PASS ") ? "PASS ******" : command));
 			string strCommand = command + Environment.NewLine;
 			byte[] byBuff = Encoding.ASCII.GetBytes(strCommand.ToCharArray());
-			netStrm.Write(byBuff, 0, byBuff.Length);
+			// A write to a closed connection is left to the reply read, which then reports it.
+			try {
+				netStrm.Write(byBuff, 0, byBuff.Length);
+			} catch (IOException) { }
 		}
 
 		private string RecvSingleResponse() {
@@ -232,8 +235,9 @@ namespace Simple.Mail {
 					return oneLineResponse;
 				// Stops at the lone "." terminator or at end of stream. The terminator is not
 				// included.
+				// A line that starts with '.' comes dot-stuffed, so its first dot is dropped.
 				while (oneLineResponse != null && oneLineResponse != ".") {
-					strResponse += oneLineResponse + Environment.NewLine;
+					strResponse += (oneLineResponse.StartsWith(".") ? oneLineResponse.Substring(1) : oneLineResponse) + Environment.NewLine;
 					oneLineResponse = readStrm.ReadLine();
 					if (this.show != null)
 						this.show(this, new MailEventArgs(null, oneLineResponse));
@@ -246,8 +250,8 @@ namespace Simple.Mail {
 
 		private bool CheckResult(string response) {
 			// Any reply starting with '-', including read failures turned into "-ERR", counts as
-			// failure and is reported through Error.
-			if (response.StartsWith("-")) {
+			// failure and is reported through Error, and so does a closed connection (null).
+			if (response == null || response.StartsWith("-")) {
 				if (this.err != null)
 					this.err(this, new MailEventArgs(response));
 				return false;
@@ -270,6 +274,9 @@ namespace Simple.Mail {
 				return null;
 			this.SendCommand("UIDL " + n);
 			string strResponse = this.RecvSingleResponse();
+			// An error reply, such as for a deleted message, gives null.
+			if (!this.CheckResult(strResponse))
+				return null;
 			// A reply of "+OK 2 QhdPYR:00WBw1Ph7x7" gives "QhdPYR:00WBw1Ph7x7", the third
 			// space-separated field.
 			string result = strResponse.Split(' ')[2];
@@ -391,8 +398,8 @@ namespace Simple.Mail {
 				return 0;
 			SendCommand("STAT");
 			string statistics = RecvSingleResponse();
-			// An error and an empty mailbox both give 0.
-			if (statistics.StartsWith("-")) {
+			// An error, a closed connection and an empty mailbox all give 0.
+			if (statistics == null || statistics.StartsWith("-")) {
 				return 0;
 			} else {
 				string[] tmp = statistics.Split(' ');

@@ -108,11 +108,12 @@ namespace Simple.Mail
         /// <returns></returns>
         private string GetAttachmentStream(string file)
         {
-            // A file that cannot be read raises Error with "904" and yields an empty string. The
-            // message is still sent, with an empty attachment part.
+            // The file is opened for reading only, and others may still write to it. A file that
+            // cannot be read raises Error with "904" and yields an empty string. The message is
+            // still sent, with an empty attachment part.
             try
             {
-                using (var fs = new FileStream(file, FileMode.Open))
+                using (var fs = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
                     byte[] stream = new byte[fs.Length];
                     fs.Read(stream, 0, stream.Length);
@@ -167,11 +168,19 @@ namespace Simple.Mail
             var rcv = "000";
             try
             {
-                int k = stream.Read(tmp, 0, tmp.Length);
-                // Only the first three characters of one read are kept, which is the reply code.
-                // For example, "250 OK" becomes "250". A zero-byte read gives an empty string,
-                // which matches no success code.
-                rcv = Encoding.Default.GetString(tmp, 0, k > 3 ? 3 : k);
+                // Reads until the reply's last line ("250 OK", not "250-...") has arrived whole, so
+                // no line of a multi-line reply is left for the next command.
+                string reply = string.Empty;
+                int k;
+                do
+                {
+                    k = stream.Read(tmp, 0, tmp.Length);
+                    reply += Encoding.Default.GetString(tmp, 0, k);
+                } while (k > 0 && !System.Text.RegularExpressions.Regex.IsMatch(reply, @"(^|\n)\d{3}(\s[^\n]*)?\n\z"));
+                // Only the first three characters are kept, which is the reply code. For example,
+                // "250 OK" becomes "250". A closed connection gives an empty string, which matches
+                // no success code.
+                rcv = reply.Length > 3 ? reply.Substring(0, 3) : reply;
             }
             catch (Exception e)
             {
@@ -356,8 +365,7 @@ namespace Simple.Mail
                 msgs.AppendLine("To:" + BuildReceiverList(msg.ReceiverList));
             if (msg.CC.Count > 0)
                 msgs.AppendLine("CC:" + BuildReceiverList(msg.CC));
-            if (msg.BCC.Count > 0)
-                msgs.AppendLine("BCC:" + BuildReceiverList(msg.BCC));
+            // BCC receivers get only their RCPT command; no header names them.
             msgs.AppendLine(string.Format("Subject:=?{0}?Q?{1}?=", Charset, ExString.ToQuotedPrintable(msg.Subject, Charset)));
             msgs.AppendLine(string.Format("X-Priority:{0}", msg.Priority));
             msgs.AppendLine(string.Format("X-MSMail-Priority:{0}", msg.Priority));

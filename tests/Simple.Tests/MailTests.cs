@@ -114,6 +114,12 @@ service pop3-login {{
             return Directory.GetFiles(Path.Combine(Maildir, "new")).Concat(Directory.GetFiles(Path.Combine(Maildir, "cur"))).ToArray();
         }
 
+        public void Kick()
+        {
+            Run("/usr/bin/doveadm", "-c " + Path.Combine(Root, "dovecot.conf") + " kick " + User);
+            Thread.Sleep(200);
+        }
+
         public void Clear()
         {
             foreach (var file in Delivered())
@@ -194,6 +200,7 @@ service pop3-login {{
 
             Assert.Empty(errors);
             Assert.Equal(2, servers.Delivered().Length);
+            Assert.All(servers.Delivered(), file => Assert.DoesNotContain("BCC:", System.IO.File.ReadAllText(file)));
             string all = string.Join("\n", logs);
             Assert.Contains("RCPT TO:<bcc@example.com>", all);
             Assert.Contains("******", all);
@@ -249,6 +256,7 @@ service pop3-login {{
                 Assert.Contains(body, pop3.Retr(1));
                 Assert.Equal("second", pop3.GetMail(2).Subject);
                 Assert.True(pop3.Delete(1));
+                Assert.Null(pop3.GetUniqueId(1));
                 Assert.Equal(1, pop3.GetStatistics());
                 Assert.True(pop3.Rset());
                 Assert.True(pop3.Noop());
@@ -265,6 +273,15 @@ service pop3-login {{
             }
             Assert.Single(servers.Delivered());
 
+            using (var pop3 = Pop3())
+            {
+                Assert.Equal(Result.OK, pop3.Login());
+                servers.Kick();
+                Assert.False(pop3.Noop());
+                Assert.Equal(0, pop3.GetStatistics());
+                Assert.False(pop3.Delete(1));
+            }
+
             using (var pop3 = Pop3(port: FileTests.FreePort())) Assert.Equal(Result.ConnectionFailed, pop3.Login());
             using (var pop3 = Pop3("wrong"))
             {
@@ -280,7 +297,9 @@ service pop3-login {{
             msg.CC.Add(new Receiver("cc@example.com", "抄送"));
             var data = Enumerable.Range(0, 300).Select(i => (byte)i).ToArray();
             msg.Attachments.Add(new Attachment(Attachment("data.bin", data), "data.bin"));
+            using (new FileStream(msg.Attachments[0].Path, FileMode.Open, FileAccess.Write, FileShare.Read))
             using (var smtp = Smtp()) Assert.True(smtp.Send(msg));
+            Assert.Empty(errors);
 
             MailMessage got;
             using (var pop3 = Pop3())
@@ -371,6 +390,11 @@ aGVsbG8=
             Assert.Equal("<b>你好</b>", msg.Body.Trim());
             Assert.Equal("文件.txt", msg.Attachments.Single().Name);
             Assert.Equal("hello", Encoding.ASCII.GetString(msg.Attachments.Single().Data));
+
+            var onlyFile = new MailMessage("Content-Type: multipart/mixed; Boundary = \"b\"\n\n--b\nContent-Type: text/plain; Charset=utf-8; Name=\"a.txt\"\nContent-Transfer-Encoding: base64\n\naGk=\n--b--\n");
+            Assert.Null(onlyFile.Body);
+            Assert.Equal("a.txt", onlyFile.Attachments.Single().Name);
+            Assert.Equal("hi", Encoding.ASCII.GetString(onlyFile.Attachments.Single().Data));
         }
 
         [Fact]
@@ -378,6 +402,7 @@ aGVsbG8=
         {
             var plain = new MailMessage("Subject: plain\nContent-Type: text/plain; charset=utf-8\nContent-Transfer-Encoding: base64\n\n5L2g5aW9\n");
             Assert.Equal(new[] { "plain", "你好" }, new[] { plain.Subject, plain.Body.Trim() });
+            Assert.Equal("你好", new MailMessage("Content-Type: text/plain; Charset = utf-8\nContent-Transfer-Encoding: base64\n\n5L2g5aW9\n").Body.Trim());
             var file = new MailMessage("Content-Type: application/octet-stream; name=\"a.bin\"\nContent-Transfer-Encoding: base64\n\nAQID\n");
             Assert.Equal(new byte[] { 1, 2, 3 }, file.Attachments.Single().Data);
         }

@@ -1,6 +1,7 @@
 # Test launcher: an aiosmtpd SMTP server on 127.0.0.1 with AUTH LOGIN for one user, delivering
 # into a Maildir. Usage: smtp_server.py PORT MAILDIR USER PASSWORD. Prints "ready", then serves
 # until its standard input closes.
+import asyncio
 import os
 import pwd
 import sys
@@ -17,24 +18,19 @@ if os.getuid() == 0:
     os.setuid(nobody.pw_uid)
 
 
-class OnePieceSMTP(SMTP):
-    """Writes a multi-line reply in one piece, as Postfix and Exim do."""
-
-    held = None
+class LineByLineSMTP(SMTP):
+    """Writes a multi-line reply a line at a time, pausing after each "250-" line, so a client
+    must read on until the reply's last line."""
 
     async def push(self, status):
-        if isinstance(status, str) and status.startswith("250-"):
-            self.held = (self.held or []) + [status]
-            return
-        if self.held:
-            status = "\r\n".join(self.held + [status])
-            self.held = None
         await super().push(status)
+        if isinstance(status, str) and status.startswith("250-"):
+            await asyncio.sleep(0.05)
 
 
-class OnePieceController(Controller):
+class LineByLineController(Controller):
     def factory(self):
-        return OnePieceSMTP(self.handler, **self.SMTP_kwargs)
+        return LineByLineSMTP(self.handler, **self.SMTP_kwargs)
 
 
 def authenticate(server, session, envelope, mechanism, auth_data):
@@ -42,8 +38,8 @@ def authenticate(server, session, envelope, mechanism, auth_data):
     return AuthResult(success=ok, handled=False)
 
 
-controller = OnePieceController(Mailbox(maildir), hostname="127.0.0.1", port=port,
-                                authenticator=authenticate, auth_require_tls=False)
+controller = LineByLineController(Mailbox(maildir), hostname="127.0.0.1", port=port,
+                                  authenticator=authenticate, auth_require_tls=False)
 controller.start()
 print("ready", flush=True)
 sys.stdin.read()
