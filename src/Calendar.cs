@@ -208,7 +208,7 @@ namespace Simple
 		/// <summary>
 		/// 计算2个日期之间的工作日和自然日天数
 		/// </summary>
-		/// <param name="type">0 自然日，1 工作日 包含周日，2 工作日 不包含周日</param>
+		/// <param name="type">0 自然日，1 工作日 周一到周六，2 工作日 周一到周五</param>
 		public static int GetWorkDays(int type, DateTime d1, DateTime d2)
 		{
 			int amount;
@@ -231,7 +231,7 @@ namespace Simple
 					}
 					if (type == 1)
 					{
-						if (d1.DayOfWeek != DayOfWeek.Saturday)
+						if (d1.DayOfWeek != DayOfWeek.Sunday)
 							amount++;
 					}
 					d1 = d1.AddDays(1);

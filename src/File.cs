@@ -177,7 +177,7 @@ namespace Simple
                 // At 14:05:09 with content type image/png, the name is "140509.png". An unmapped
                 // type gives an empty extension, so the name is "140509.".
                 fileName_ext = string.Format("{0}.{1}", System.DateTime.Now.ToString("HHmmss"), File.GetExtName(webresponse.ContentType));
-                string verpath = string.Format("{0}\\", System.DateTime.Now.ToString("yyyyMM/dd").Replace("/", "\\"));
+                string verpath = string.Format("{0}\\", System.DateTime.Now.ToString("yyyyMM/dd", System.Globalization.CultureInfo.InvariantCulture).Replace("/", "\\"));
                 // A folder of "C:\dl" becomes "C:\dl\yyyyMM\dd\", filled in with the current month
                 // and day.
                 folder = string.Format("{0}{1}", folder.EndsWith("\\") ? folder : folder + "\\", verpath);
@@ -200,9 +200,17 @@ namespace Simple
                     btr = new System.IO.BinaryReader(stream);
                 using (System.IO.FileStream fstream = new System.IO.FileStream(folder + fileName_ext, System.IO.FileMode.Create, System.IO.FileAccess.Write))
                 {
-                    // Exactly ContentLength bytes are read from the response and written.
+                    // ContentLength bytes are read from the response and written, or fewer if the
+                    // response ends first. Without a content length (-1, as with chunked transfer)
+                    // the whole response is copied.
                     int length = (int)webresponse.ContentLength;
-                    fstream.Write(btr.ReadBytes(length), 0, length);
+                    if (length < 0)
+                        stream.CopyTo(fstream);
+                    else
+                    {
+                        byte[] data = btr.ReadBytes(length);
+                        fstream.Write(data, 0, data.Length);
+                    }
                     fstream.Close();
                     stream.Close();
                     webresponse.Close();

@@ -336,7 +336,8 @@ namespace Simple.Drawing
                 }
                 else if (p.Type == 7)
                 {
-                    // Type 7 is undefined bytes. Each case here looks only at the first byte.
+                    // Type 7 is undefined bytes. The version cases read their ASCII digits ("0220" is
+                    // Ver.2.2); the others look only at the first byte.
                     switch (p.Id)
                     {
                         case 41728://enum
@@ -348,11 +349,11 @@ namespace Simple.Drawing
                             else sValue = "Not a directly photographed image";
                             break;
                         case 36864:
-                            if (p.Value[0] == 48) sValue = "Ver.2.1";
+                            if (p.Value[0] == 48) sValue = "Ver." + (char)p.Value[1] + "." + (char)p.Value[2];
                             else sValue = "undefined";
                             break;
                         case 40960:
-                            if (p.Value[0] == 48) sValue = "Ver.1.0";
+                            if (p.Value[0] == 48) sValue = "Ver." + (char)p.Value[1] + "." + (char)p.Value[2];
                             else sValue = "undefined";
                             break;
                         default:

@@ -11,8 +11,8 @@ namespace Simple.Generic
     {
         #region 声明变量
         /// <summary>
-        /// This cursor is shared by the indexer, Find, enumeration and ToString, and each of them
-        /// resets it. Calling one while a foreach is running moves the foreach too.
+        /// This cursor is shared by the indexer, Find and ToString, and each of them resets it.
+        /// Enumeration walks with its own node and index, so a foreach is not moved by them.
         /// </summary>
         DoubleLinkNode<T> current;
         int currentIndex;
@@ -135,7 +135,7 @@ namespace Simple.Generic
         {
             // Only the first node whose value equals item is removed. Nothing happens if there is
             // no match.
-            DoubleLinkNode<T> link = Find(o => o.Value.Equals(item));
+            DoubleLinkNode<T> link = Find(o => EqualityComparer<T>.Default.Equals(o.Value, item));
             if (link == null) return;
             this.Remove(link);
         }
@@ -172,15 +172,16 @@ namespace Simple.Generic
         /// <returns></returns>
         public IEnumerator<T> GetEnumerator()
         {
-            Reset();
+            DoubleLinkNode<T> node = First;
+            int index = 0;
 
             // Count bounds this loop as well, so each node is yielded once.
-            while (currentIndex < Count)
+            while (index < Count)
             {
-                yield return current.Value;
+                yield return node.Value;
 
-                current = current.Next;
-                currentIndex++;
+                node = node.Next;
+                index++;
             }
         }
 

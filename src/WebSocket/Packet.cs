@@ -15,6 +15,11 @@ namespace Simple.WebSocket {
 		public string Text { get; private set; }
 
 		/// <summary>
+		/// 讀取的訊框是否完整: buffer 含有訊框宣告的全部內容
+		/// </summary>
+		public bool Complete { get; private set; }
+
+		/// <summary>
 		/// 產生伺服器送出的訊框: FIN, opcode 1, 不加遮罩
 		/// </summary>
 		/// <param name="text"></param>
@@ -68,6 +73,7 @@ namespace Simple.WebSocket {
 			}
 
 			var payload = new byte[Math.Min(length, buffer.Length - offset)];
+			this.Complete = payload.Length == length;
 			for (int i = 0; i < payload.Length; i++)
 				payload[i] = masked ? (byte)(buffer[offset + i] ^ mask[i % 4]) : buffer[offset + i];
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 using System.Net;
 using System.Net.Sockets;
@@ -120,8 +121,21 @@ namespace Simple.WebSocket {
 						return;
 					}
 
-					var package = new Packet(this.recvDataBuffer);
-					var msg = new WebSocketEventArgs(package.Text);
+					// Only the bytes received count; a frame longer than one receive is read on
+					// until all of it has come. A frame that cannot be read as a command's JSON
+					// counts as an unknown command (OUT), and listening goes on.
+					WebSocketEventArgs msg;
+					try {
+						var received = this.recvDataBuffer.Take(size).ToArray();
+						var package = new Packet(received);
+						while (!package.Complete && (size = handler.Receive(this.recvDataBuffer)) > 0) {
+							received = received.Concat(this.recvDataBuffer.Take(size)).ToArray();
+							package = new Packet(received);
+						}
+						msg = new WebSocketEventArgs(package.Text);
+					} catch {
+						msg = new WebSocketEventArgs();
+					}
 
                     switch (msg.Command) {
                         case "LIN":

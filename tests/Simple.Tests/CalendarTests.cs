@@ -63,6 +63,7 @@ namespace Simple.Tests
             Assert.Equal(3, Calendar.GetWorkDays(1, friday, tuesday));
             Assert.Equal(2, Calendar.GetWorkDays(2, friday, tuesday));
             Assert.Equal(0, Calendar.GetWorkDays(2, tuesday, friday));
+            Assert.Equal(1, Calendar.GetWorkDays(1, friday.AddDays(1), friday.AddDays(2)));
 
             Assert.Equal(friday.AddDays(1), Calendar.AddWorkDays(0, friday, 1));
             Assert.Equal(friday.AddDays(1), Calendar.AddWorkDays(1, friday, 1));

@@ -83,11 +83,12 @@ namespace Simple.Tests
                 http.Start();
                 var serving = new Thread(() =>
                 {
-                    for (int n = 0; n < 2; n++)
+                    for (int n = 0; n < 3; n++)
                     {
                         var ctx = http.GetContext();
                         ctx.Response.ContentType = "image/png";
-                        ctx.Response.ContentLength64 = body.Length;
+                        if (n < 2) ctx.Response.ContentLength64 = body.Length;
+                        else ctx.Response.SendChunked = true;
                         ctx.Response.OutputStream.Write(body, 0, body.Length);
                         ctx.Response.Close();
                     }
@@ -101,6 +102,9 @@ namespace Simple.Tests
                 string dated = SFile.Download(url, root);
                 Assert.Matches(@"^\d{6}/\d{2}/\d{6}\.png$", dated);
                 Assert.Equal(body, System.IO.File.ReadAllBytes(P(dated.Split('/'))));
+
+                Assert.Equal("chunked.png", SFile.Download(url, root + Path.DirectorySeparatorChar, "chunked"));
+                Assert.Equal(body, System.IO.File.ReadAllBytes(P("chunked.png")));
                 Assert.True(serving.Join(5000));
             }
             Assert.Null(SFile.Download("http://127.0.0.1:" + FreePort() + "/none", root));

@@ -25,6 +25,8 @@ namespace Simple.Tests
             Assert.Null(list.Find(n => n.Value == "z"));
             Assert.Same(list.First, list.Last.Next);
             Assert.StartsWith("Node:a   NextNode:b   PreviousNode:e\r\n", list.ToString());
+            Assert.Equal(25, (from x in list from y in list select x + y).Distinct().Count());
+            Assert.Equal(5, list.Count(x => list[4].Value == "e"));
         }
 
         [Fact]

@@ -39,7 +39,9 @@ namespace Simple.Tests
         {
             byte[] payload = Encoding.UTF8.GetBytes(text);
             byte[] mask = { 0x12, 0x34, 0x56, 0x78 };
-            var frame = new byte[] { 0x81, (byte)(0x80 | payload.Length) }.Concat(mask)
+            var head = payload.Length < 126 ? new byte[] { 0x81, (byte)(0x80 | payload.Length) }
+                : new byte[] { 0x81, 0x80 | 126, (byte)(payload.Length >> 8), (byte)payload.Length };
+            var frame = head.Concat(mask)
                 .Concat(payload.Select((b, i) => (byte)(b ^ mask[i % 4]))).ToArray();
             client.GetStream().Write(frame, 0, frame.Length);
         }
@@ -72,6 +74,12 @@ namespace Simple.Tests
             SendFrame("{\"Command\":\"MSG\",\"To\":3,\"Content\":\"你好\"}");
             var msg = Next();
             Assert.Equal(new object[] { "MSG", 7, 3, "你好" }, new object[] { msg.Command, msg.From, msg.To, msg.Content });
+
+            SendFrame("not json");
+            Assert.Equal("OUT", Next().Command);
+            string longText = new string('x', 3000);
+            SendFrame("{\"Command\":\"MSG\",\"Content\":\"" + longText + "\"}");
+            Assert.Equal(longText, Next().Content);
 
             SendFrame("{\"Command\":\"BYE\"}");
             Assert.Equal("OUT", Next().Command);
